@@ -1,0 +1,7 @@
+namespace SolmeTix.Maps.Maui.Mapsui
+{
+    public class Resource : global::_Microsoft.Android.Resource.Designer.Resource
+    {
+
+    }
+}

@@ -1,0 +1,8 @@
+namespace SolmeTix.Maps.Maui.Mapsui
+{
+	public enum MapTheme
+	{
+		Light,
+		Dark
+	}
+}
