@@ -20,7 +20,7 @@ internal static class MapMath
     /// <summary>The world's full width and height, in <see cref="Project"/> space.</summary>
     internal const double WorldSize = 4.007501668557849e+07;
 
-    internal static bool IsValid(Location location)
+    internal static bool IsValid(this Location location)
     {
         return !location.Undefined
             && double.IsFinite(location.Latitude)

@@ -64,6 +64,20 @@ namespace SolmeTix.Maps.Maui.Mapsui
             global::Mapsui.Rendering.Skia.MapRenderer.RegisterStyleRenderer(typeof(Internal.PinImageStyle), new Internal.PinImageRenderer());
         }
 
+        public MapView()
+        {
+            _layout = new Grid();
+            _attribution = new VerticalStackLayout();
+            _images = new PinImageCache();
+            ClusterColor = new global::Mapsui.Styles.Color(40, 100, 210, 255);
+            ClusterTextColor = global::Mapsui.Styles.Color.White;
+            Content = _layout;
+            Loaded += LoadedView;
+            Unloaded += UnloadedView;
+            HandlerChanging += ChangingHandler;
+            HandlerChanged += ChangedHandler;
+        }
+
         private static BindableProperty GestureProperty(string name) =>
             BindableProperty.Create(name, typeof(bool), typeof(MapView), true, BindingMode.OneWay,
                 propertyChanged: (b, _, _) => ((MapView)b).UpdateGestures());

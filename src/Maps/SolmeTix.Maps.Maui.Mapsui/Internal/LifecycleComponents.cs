@@ -31,7 +31,7 @@ internal sealed class PinCollection : IDisposable
     internal void SetSource(IEnumerable? source) { ObjectDisposedException.ThrowIf(_disposed, this); if (_source is INotifyCollectionChanged oldSource) oldSource.CollectionChanged -= CollectionChanged; _generation++; _source = source; if (_source is INotifyCollectionChanged newSource) newSource.CollectionChanged += CollectionChanged; Reconcile(); }
     private void Reconcile()
     {
-        var current = (_source?.Cast<object>().OfType<IMapPinFrame>() ?? []).ToHashSet(ReferenceEqualityComparer.Instance);
+        var current = (_source?.Cast<object>().OfType<IMapPinFrame>() ?? []).ToHashSet<IMapPinFrame>(ReferenceEqualityComparer.Instance);
         foreach (var pin in _pins.Where(p => !current.Contains(p)).ToArray()) { pin.PropertyChanged -= PinChanged; _pins.Remove(pin); _removed(pin); }
         foreach (var pin in current) if (_pins.Add(pin)) { pin.PropertyChanged += PinChanged; _added(pin); }
         _reset();

@@ -5,7 +5,6 @@ using SolmeTix.Maps.Core;
 using SolmeTix.Maps.Maui.Mapsui;
 using Mapsui;
 using Mapsui.Layers;
-using Mapsui.Tiling;
 using MapView = SolmeTix.Maps.Maui.Mapsui.MapView;
 
 namespace SolmeTix.Maps.Maui.Mapsui.Presentation.Bindings
