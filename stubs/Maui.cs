@@ -35,7 +35,7 @@ namespace SkiaSharp.Views.Maui.Controls.Hosting
 
 namespace Microsoft.Maui.Controls
 {
-    public enum BindingMode { Default, OneWay, TwoWay }
+    public enum BindingMode { OneWay }
 
     public sealed class BindableProperty
     {
