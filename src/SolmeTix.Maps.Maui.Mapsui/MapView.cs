@@ -12,7 +12,7 @@ using Mapsui;
 using Mapsui.Layers;
 using Mapsui.Rendering.Skia;
 using Mapsui.Styles;
-using MControl = Mapsui.UI.Maui.MapControl;
+using MapControl = Mapsui.UI.Maui.MapControl;
 
 namespace SolmeTix.Maps.Maui.Mapsui
 {
@@ -30,7 +30,7 @@ namespace SolmeTix.Maps.Maui.Mapsui
 
         private readonly Grid _layout;
         private readonly VerticalStackLayout _attribution;
-        private MControl? _control;
+        private MapControl? _control;
         private readonly PinImageCache _images;
         private MapLayerSet? _layers;
         private IMapFrame? _frame;
@@ -279,7 +279,7 @@ namespace SolmeTix.Maps.Maui.Mapsui
         {
             if (_disposed || !_loaded || _stopped || Handler is null || _frame is null || _control is not null) return;
             ApplyApplicationTheme();
-            _control = new MControl();
+            _control = new MapControl();
             _layout.Children.Insert(0, _control);
             _layout.Children.Add(_attribution);
             try
@@ -358,12 +358,12 @@ namespace SolmeTix.Maps.Maui.Mapsui
                 map.Layers.Insert(0, layers.Layers, 0);
             map.Navigator.OverrideZoomBounds = new MMinMax(MapMath.Resolution(layers?.MaxZoom ?? 20), MapMath.Resolution(layers?.MinZoom ?? 0));
             _attribution.Children.Clear();
-            foreach (var source in layers?.Layers ?? System.Array.Empty<ILayer>())
+            foreach (var layer in layers?.Layers ?? System.Array.Empty<ILayer>())
             {
-                var widget = source.Attribution;
-                if (string.IsNullOrWhiteSpace(widget.Text)) continue;
-                var label = new Label { Text = widget.Text, FontSize = 11, Padding = new Thickness(4, 2), TextColor = Colors.Black };
-                if (Uri.TryCreate(widget.Url, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https")
+                var attribution = layer.Attribution;
+                if (string.IsNullOrWhiteSpace(attribution.Text)) continue;
+                var label = new Label { Text = attribution.Text, FontSize = 11, Padding = new Thickness(4, 2), TextColor = Colors.Black };
+                if (Uri.TryCreate(attribution.Url, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https")
                     label.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(async () => await Launcher.Default.TryOpenAsync(uri)) });
                 _attribution.Children.Add(label);
             }

@@ -215,8 +215,8 @@ internal sealed class MapSession : IDisposable
     private void OpenCluster(PinGroup group)
     {
         if (_interaction?.MapClusterClick(group.Pins.Select(p => p.Frame).ToArray().AsReadOnly()) == true) return;
-        var previous = ClampResolution(Navigator.Viewport.Resolution / 2);
-        if (group.Pins.Any(p => Math.Abs(p.Point.X - group.Anchor.X) >= .001 || Math.Abs(p.Point.Y - group.Anchor.Y) >= .001) && previous < Navigator.Viewport.Resolution) { Navigator.SetViewport(MapMath.Focus(Navigator.Viewport with { Resolution = previous }, group.Center, Padding)); return; }
+        var zoomedIn = ClampResolution(Navigator.Viewport.Resolution / 2);
+        if (group.Pins.Any(p => Math.Abs(p.Point.X - group.Anchor.X) >= .001 || Math.Abs(p.Point.Y - group.Anchor.Y) >= .001) && zoomedIn < Navigator.Viewport.Resolution) { Navigator.SetViewport(MapMath.Focus(Navigator.Viewport with { Resolution = zoomedIn }, group.Center, Padding)); return; }
         var viewport = Navigator.Viewport;
         var anchor = viewport.WorldToScreen(group.Center);
         var features = _layer.Features.Where(f => !ReferenceEquals(f.Data, group)).ToList();
