@@ -394,8 +394,7 @@ namespace SolmeTix.Maps.Maui.Mapsui
 
         Internal.IPinVisual Internal.IMapSurface.CreatePin(Core.IMapPinFrame frame, Action changed)
         {
-            var selector = ItemTemplate as DataTemplateSelector;
-            var declaredTemplate = selector is not null ? selector.SelectTemplate(frame, this) : ItemTemplate;
+            var declaredTemplate = ItemTemplate is DataTemplateSelector selector ? selector.SelectTemplate(frame, this) : ItemTemplate;
             var view = declaredTemplate?.CreateContent() as MapPin;
             if (view is null)
             {
